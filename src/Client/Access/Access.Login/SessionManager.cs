@@ -205,7 +205,8 @@ namespace PELDEBEX.Client.Access.Login
             readerWriterLock.AcquireReaderLock(TryLockTimeSpan);
             try
             {
-                return mSessionsByUri[serverUrl]?.GetSessionId() ?? Guid.Empty;
+                mSessionsByUri.TryGetValue(serverUrl, out var session);
+                return session?.GetSessionId() ?? Guid.Empty;
             }
             finally
             {
@@ -351,7 +352,7 @@ namespace PELDEBEX.Client.Access.Login
             }
             try
             {
-                RemoveSessionByUri(serverUri);
+                RemoveSessionByUri(SessionInfo.GetUrlHead(serverUri));
             }
             catch (Exception ex)
             {
@@ -364,7 +365,7 @@ namespace PELDEBEX.Client.Access.Login
             readerWriterLock.AcquireWriterLock(TryLockTimeSpan);
             try
             {
-                foreach (var info in mSessionsByUri)
+                foreach (var info in new Dictionary<string, SessionInfo>(mSessionsByUri))
                 {
                     var value = info.Value;
                     var url = value.GetLoginUrl();
