@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Remoting;
 using System.Security.Cryptography;
 using System.Threading;
 using Belikov.GenuineChannels;
@@ -145,7 +146,7 @@ namespace PELDEBEX.Tests
             {
                 SessionManager.Instance.AddSession(new SessionInfo(session.SessionId, Convert.ToBase64String(aes.Key), LoginUrl));
             }
-            Assert.ThrowsAny<Exception>(() => LoginService().Ping(session.SessionId));
+            Assert.Throws<RemotingException>(() => LoginService().Ping(session.SessionId));
             SessionManager.Instance.AddSession(session);
         }
     }
