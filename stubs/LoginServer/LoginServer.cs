@@ -49,9 +49,10 @@ namespace PELDEBEX.ServerCluster.Stub
             var channel = new TcpServerChannel(new Hashtable { ["name"] = "LoginServer", ["port"] = port, ["machineName"] = "localhost" },
                 new SecureServerSinkProvider { Next = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full } });
             ChannelServices.RegisterChannel(channel, false);
-            RemotingServices.Marshal(new LoginServer(channel.GetChannelUri(), users), "wcf/" + ServerConst.LoginService);
+            var workingUrl = channel.GetChannelUri();
+            RemotingServices.Marshal(new LoginServer(workingUrl, users), "wcf/" + ServerConst.LoginService);
             RemotingServices.Marshal(new MessageServer(), "wcf/" + ServerConst.MsgService);
-            Console.WriteLine("LoginServer listening at {0}", channel.GetChannelUri());
+            Console.WriteLine("LoginServer listening at {0}", workingUrl);
         }
 
         public override object InitializeLifetimeService() => null;
