@@ -5,12 +5,14 @@ using System.Runtime.Remoting;
 using System.Security.Cryptography;
 using System.Threading;
 using Belikov.GenuineChannels;
+using PELDEBEX.Client.Access.Event;
 using PELDEBEX.Client.Access.Login;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Default.EventArgs;
 using PELDEBEX.Client.Framework.Default.Types;
 using PELDEBEX.Client.Global;
 using PELDEBEX.ServerCluster.Login;
+using PELDEBEX.ServerCluster.Message;
 using PELDEBEX.ServerCluster.Stub;
 using Xunit;
 using Xunit.Abstractions;
@@ -83,6 +85,11 @@ namespace PELDEBEX.Tests
             Assert.Equal(Head, workingUrl);
             Assert.NotEqual(Guid.Empty, userId);
             Assert.Equal("alice", SessionManager.Instance.GetClientCredential(Head).UserName);
+
+            RemotingServices.Marshal(new ServerWithoutUserIds(), "noUserIds/wcf/" + ServerConst.LoginService);
+            RemotingServices.Marshal(new ServerWithoutUserIds(), "noUserIds/wcf/" + ServerConst.MsgService);
+            Assert.True(LogIn(Head + "/noUserIds/wcf/" + ServerConst.LoginService, "secret", out _, out userId, out _));
+            Assert.Equal(Guid.Empty, userId);
         }
 
         [Fact]
@@ -148,6 +155,25 @@ namespace PELDEBEX.Tests
             }
             Assert.Throws<RemotingException>(() => LoginService().Ping(session.SessionId));
             SessionManager.Instance.AddSession(session);
+        }
+
+        private class ServerWithoutUserIds : MarshalByRefObject, ILoginService, IMessageServer
+        {
+            public string Handshake(string publicKey, out string host, out bool useEncryptedMessage) => LoginService().Handshake(publicKey, out host, out useEncryptedMessage);
+
+            public bool Login(ClientCredential credential, out ClientContext context)
+            {
+                var result = LoginService().Login(credential, out context);
+                context.SetContext(ContextStringKey.UserId, null);
+                return result;
+            }
+
+            public void Ping(Guid sessionId) => LoginService().Ping(sessionId);
+
+            public void Logout(Guid sessionId) => LoginService().Logout(sessionId);
+
+            public void AttachClient(ClientEvent clientEvent) =>
+                ((IMessageServer)Activator.GetObject(typeof(IMessageServer), Head + "/wcf/" + ServerConst.MsgService)).AttachClient(clientEvent);
         }
     }
 

@@ -120,7 +120,7 @@ namespace PELDEBEX.Client.Access.Login
                     MServer.AttachClient(clientEvent);
 
                     // also pass userId to session manager.
-                    sessionInfo.UserId = new Guid((string)context.GetContext(Framework.Default.Types.ContextStringKey.UserId));
+                    sessionInfo.UserId = context.GetContext(Framework.Default.Types.ContextStringKey.UserId) is string userId ? new Guid(userId) : Guid.Empty;
 
                     logger.LogInformation("[Login] Add context Client ID {sessionId}.", clientId);
                     context.AddProfile(ServerConst.ClientId, clientId.ToString());
