@@ -159,7 +159,7 @@ namespace PELDEBEX.Tests
 
         private class ServerWithoutUserIds : MarshalByRefObject, ILoginService, IMessageServer
         {
-            public string Handshake(string publicKey, out string host, out bool useEncryptedMessage) => LoginService().Handshake(publicKey, out host, out useEncryptedMessage);
+            public string Handshake(string publicKey, out string encryptedSharedKey, out bool useEncryptedMessage) => LoginService().Handshake(publicKey, out encryptedSharedKey, out useEncryptedMessage);
 
             public bool Login(ClientCredential credential, out ClientContext context)
             {

@@ -57,7 +57,7 @@ namespace PELDEBEX.ServerCluster.Stub
 
         public override object InitializeLifetimeService() => null;
 
-        public string Handshake(string publicKey, out string host, out bool useEncryptedMessage)
+        public string Handshake(string publicKey, out string encryptedSharedKey, out bool useEncryptedMessage)
         {
             var sessionId = Guid.NewGuid();
             using (var aes = Aes.Create())
@@ -65,7 +65,7 @@ namespace PELDEBEX.ServerCluster.Stub
                 sharedKeys[sessionId] = Convert.ToBase64String(aes.Key);
             }
             Console.WriteLine("Handshake: new session {0}", sessionId);
-            host = RSAEncryptionService.Encrypt(sharedKeys[sessionId], publicKey);
+            encryptedSharedKey = RSAEncryptionService.Encrypt(sharedKeys[sessionId], publicKey);
             useEncryptedMessage = true;
             return RSAEncryptionService.Encrypt(sessionId.ToString(), publicKey);
         }

@@ -5,9 +5,9 @@ namespace PELDEBEX.ServerCluster.Login
     public interface ILoginService
     {
         /// <summary>
-        /// Returns a new session id, and in <paramref name="host"/> the session's shared key, both encrypted with <paramref name="publicKey"/>.
+        /// Returns a new session id, and in <paramref name="encryptedSharedKey"/> the session's shared key, both encrypted with <paramref name="publicKey"/>.
         /// </summary>
-        string Handshake(string publicKey, out string host, out bool useEncryptedMessage);
+        string Handshake(string publicKey, out string encryptedSharedKey, out bool useEncryptedMessage);
 
         bool Login(ClientCredential credential, out ClientContext context);
 

@@ -93,10 +93,10 @@ namespace PELDEBEX.Client.Access.Login
                 //generate key pairs for encryption
                 RSAEncryptionService.GetKeyPairs(out var privateKey, out var publicKeyContent);
 
-                var cltAuthInfo = loginService.Handshake(publicKeyContent, out var host, out var useEncryptedMessage);
+                var encryptedClientId = loginService.Handshake(publicKeyContent, out var encryptedSharedKey, out var useEncryptedMessage);
 
-                var clientId = Guid.Parse(RSAEncryptionService.Decrypt(cltAuthInfo, privateKey));
-                var sharedKey = RSAEncryptionService.Decrypt(host, privateKey);
+                var clientId = Guid.Parse(RSAEncryptionService.Decrypt(encryptedClientId, privateKey));
+                var sharedKey = RSAEncryptionService.Decrypt(encryptedSharedKey, privateKey);
 
                 ClientChannelSettings.Instance.UseEncryptedChannel = useEncryptedMessage;
 
