@@ -199,12 +199,12 @@ namespace PELDEBEX.Client.Access.Login
                     TypeFilterLevel = TypeFilterLevel.Full
                 };
 
-                var clientSinkProvider2 = new BinaryClientFormatterSinkProvider
+                var clientFormatterSinkProvider = new BinaryClientFormatterSinkProvider
                 {
                     Next = clientSinkProvider
                 };
 
-                ChannelServices.RegisterChannel(new GenuineTcpChannel(properties, clientSinkProvider2, serverSinkProvider), false);
+                ChannelServices.RegisterChannel(new GenuineTcpChannel(properties, clientFormatterSinkProvider, serverSinkProvider), false);
             }
         }
     }
