@@ -25,7 +25,7 @@ namespace PELDEBEX.Client.Access.Login
         private static readonly ILogger logger = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
         private ILoginService loginService;
         private string loginUrl;
-        private IMessageServer MServer;
+        private IMessageServer MsgServer;
         private string MsgServerUrl;
         private string WorkingUrl;
         private static ClientLogin singleInstance;
@@ -43,7 +43,7 @@ namespace PELDEBEX.Client.Access.Login
             this.loginUrl = loginUrl;
             loginService = (ILoginService)Activator.GetObject(typeof(ILoginService), this.loginUrl);
             MsgServerUrl = this.loginUrl.Replace(ServerConst.LoginService, ServerConst.MsgService);
-            MServer = (IMessageServer)Activator.GetObject(typeof(IMessageServer), MsgServerUrl);
+            MsgServer = (IMessageServer)Activator.GetObject(typeof(IMessageServer), MsgServerUrl);
             WorkingUrl = SessionInfo.GetUrlHead(loginUrl);
         }
 
@@ -117,7 +117,7 @@ namespace PELDEBEX.Client.Access.Login
 
                     clientEvent.SessionId = clientId;
 
-                    MServer.AttachClient(clientEvent);
+                    MsgServer.AttachClient(clientEvent);
 
                     // also pass userId to session manager.
                     sessionInfo.UserId = context.GetContext(Framework.Default.Types.ContextStringKey.UserId) is string userId ? new Guid(userId) : Guid.Empty;
