@@ -144,8 +144,8 @@ namespace PELDEBEX.Client.Access.Login
         {
             logger.LogInformation("Called.");
 
-            var clientApp = SessionManager.Instance.GetClientCredential(WorkingUrl);
-            var ret = TryLogin(clientApp, out var context);
+            var credential = SessionManager.Instance.GetClientCredential(WorkingUrl);
+            var ret = TryLogin(credential, out var context);
             workingUrl = (string)context?.GetContext(Framework.Default.Types.ContextStringKey.WorkingUrl);
             var contextUserId = (string)context?.GetContext(Framework.Default.Types.ContextStringKey.UserId);
             userId = contextUserId != null ? Guid.Parse(contextUserId) : Guid.Empty;

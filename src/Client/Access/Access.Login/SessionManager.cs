@@ -255,8 +255,8 @@ namespace PELDEBEX.Client.Access.Login
                         var sessionId = kvp.Value;
                         try
                         {
-                            var clientApp = (ILoginService)Activator.GetObject(typeof(ILoginService), url);
-                            clientApp.Ping(sessionId);
+                            var loginService = (ILoginService)Activator.GetObject(typeof(ILoginService), url);
+                            loginService.Ping(sessionId);
                         }
                         catch (Belikov.GenuineChannels.OperationException opEx)
                         {
