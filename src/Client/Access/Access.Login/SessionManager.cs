@@ -82,11 +82,7 @@ namespace PELDEBEX.Client.Access.Login
         /// </summary>
         public bool Relogin()
         {
-            if (ClientLogin.InstanceOf().Relogin(out var workingUrl, out var userId))
-            {
-                return true;
-            }
-            return false;
+            return ClientLogin.InstanceOf().Relogin(out _, out _);
         }
 
         public void UpdateSessionStatus(Guid sessionId)
