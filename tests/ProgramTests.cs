@@ -56,7 +56,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void Job1_RegistryKeepsSessionsAndCredentialsUnderTheUrlHead()
+        public void Test1_RegistryKeepsSessionsAndCredentialsUnderTheUrlHead()
         {
             const string head = "tcp://registry:1";
             var session = new SessionInfo(Guid.NewGuid(), "key", head + "/wcf/" + ServerConst.LoginService);
@@ -75,7 +75,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void Job2_LoginAnswersTheServersVerdict()
+        public void Test2_LoginAnswersTheServersVerdict()
         {
             Assert.False(LogIn(LoginUrl, "wrong", out _, out _, out var message));
             Assert.Equal("Wrong user name or password", message);
@@ -93,7 +93,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void Job3_ReloginReplacesTheSession()
+        public void Test3_ReloginReplacesTheSession()
         {
             var session = LogIn();
 
@@ -102,7 +102,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void Job4_LogoutEndsTheSessionOnceAndThenReturnsQuietly()
+        public void Test4_LogoutEndsTheSessionOnceAndThenReturnsQuietly()
         {
             var session = LogIn();
 
@@ -113,7 +113,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void Job5_PingRefusedRaisesDisconnectedAndReloginRecovers()
+        public void Test5_PingRefusedRaisesDisconnectedAndReloginRecovers()
         {
             ConnectionStatusEventArgs status = null;
             var refreshed = new ManualResetEvent(false);
@@ -130,7 +130,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void Job6_CloseLogsOutOfEveryServer()
+        public void Test6_CloseLogsOutOfEveryServer()
         {
             AppDomain.CreateDomain("Second server", null, AppDomain.CurrentDomain.SetupInformation).DoCallBack(() => LoginServer.Start(39212, new[] { "alice:secret" }));
             var sessions = new[] { LogIn(), LogIn(SecondLoginUrl) };
@@ -144,7 +144,7 @@ namespace PELDEBEX.Tests
         }
 
         [Fact]
-        public void Job7_RequestsAfterTheHandshakeTravelEncryptedWithTheSessionKey()
+        public void Test7_RequestsAfterTheHandshakeTravelEncryptedWithTheSessionKey()
         {
             var session = LogIn();
             LoginService().Ping(session.SessionId);
